@@ -1,0 +1,25 @@
+using System.IO.Packaging;
+using System.Workflow.ComponentModel;
+
+namespace OWA.Activities
+{
+    public class ValidateSignaturesActivity : AbstractPackageActivity
+    {
+        protected override ActivityExecutionStatus Execute(ActivityExecutionContext executionContext)
+        {
+            Package package = GetPackage();
+            PackageDigitalSignatureManager signatureManager = new PackageDigitalSignatureManager(package);
+
+            if (!signatureManager.IsSigned) {
+                throw new SignatureVerificationException(VerifyResult.NotSigned);
+            }
+
+            VerifyResult result = signatureManager.VerifySignatures(false);
+            if (result != VerifyResult.Success) {
+                throw new SignatureVerificationException(result);
+            }
+
+            return ActivityExecutionStatus.Closed;
+        }
+    }
+}
