@@ -7,7 +7,7 @@ using EnvDTE;
 namespace OWA.Installer.CustomActions
 {
     [RunInstaller(true)]
-    public class OWAToolboxInstaller : Installer
+    public class OWAToolboxInstaller : System.Configuration.Install.Installer
     {
         public override void Install(System.Collections.IDictionary stateSaver)
         {
