@@ -12,7 +12,7 @@ using System.Workflow.ComponentModel.Compiler;
 
 namespace System.Workflow.ComponentModel
 {
-    public enum ActivityExecutionStatus { Executing, Closed }
+    public enum ActivityExecutionStatus { Closed }
 
     public sealed class ActivityExecutionContext
     {
@@ -277,12 +277,9 @@ namespace System.Workflow.ComponentModel.Compiler
         public ValidationError(string errorText, int errorNumber)
         {
             ErrorText = errorText;
-            ErrorNumber = errorNumber;
         }
 
         public string ErrorText { get; private set; }
-
-        public int ErrorNumber { get; private set; }
     }
 
     public sealed class ValidationErrorCollection : Collection<ValidationError> { }

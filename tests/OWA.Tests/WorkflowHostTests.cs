@@ -32,7 +32,7 @@ namespace OWA.Tests
             CorePropertiesActivity activity = new CorePropertiesActivity();
             TestWorkflow.Run(TestWorkflow.CreateDocument(), activity);
             Assert.True(activity.IsBindingSet(AbstractPackageActivity.PackageProperty));
-            Assert.NotNull(activity.Package);
+            Assert.Same(((PackageScope)activity.Parent).Package, activity.Package);
         }
 
         [Fact]
