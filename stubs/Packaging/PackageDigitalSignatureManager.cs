@@ -1,8 +1,10 @@
 // Working replacement for WindowsBase's System.IO.Packaging.PackageDigitalSignatureManager, whose constructor
-// throws NotImplementedException in Mono. Compiled into OWA.Activities, where it takes the place of WindowsBase's
-// class (warning CS0436). Only the members that the activities call; signatures follow the OPC digital signature
-// layout of ECMA-376 Part 2, made and checked with System.Security.Cryptography.Xml.
+// throws NotImplementedException in Mono, and for PackageDigitalSignature (below), which Mono's WindowsBase alone
+// can construct. Compiled into OWA.Activities, where they take the place of WindowsBase's classes (warning CS0436).
+// Only the members that the activities call; signatures follow the OPC digital signature layout of ECMA-376 Part 2,
+// made and checked with System.Security.Cryptography.Xml, and certificates are checked with X509Chain.
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -44,6 +46,11 @@ namespace System.IO.Packaging
 		public bool IsSigned
 		{
 			get { return GetSignatureParts().Count > 0; }
+		}
+
+		public ReadOnlyCollection<PackageDigitalSignature> Signatures
+		{
+			get { return GetSignatureParts().Select(part => new PackageDigitalSignature(GetSigner(Load(part, new XmlDocument())))).ToList().AsReadOnly(); }
 		}
 
 		#endregion
@@ -132,25 +139,19 @@ namespace System.IO.Packaging
 			return result;
 		}
 
+		// NoError when the certificate chains to a trusted root and is valid now, else the chain's error flags
+		public static X509ChainStatusFlags VerifyCertificate(X509Certificate certificate)
+		{
+			X509Chain chain = new X509Chain();
+			chain.Build(new X509Certificate2(certificate));
+			return chain.ChainStatus.Aggregate(X509ChainStatusFlags.NoError, (flags, status) => flags | status.Status);
+		}
+
 		private VerifyResult Verify(PackagePart signaturePart)
 		{
 			XmlDocument document = new XmlDocument();
-			document.PreserveWhitespace = true;
-			using (Stream stream = signaturePart.GetStream(FileMode.Open, FileAccess.Read))
-			{
-				document.Load(stream);
-			}
-			SignedXml signedXml = new SignedXml(document);
-			signedXml.LoadXml(document.DocumentElement);
-
-			X509Certificate2 certificate = null;
-			foreach (KeyInfoClause clause in signedXml.KeyInfo)
-			{
-				if ((clause is KeyInfoX509Data) && (((KeyInfoX509Data)clause).Certificates.Count > 0))
-				{
-					certificate = (X509Certificate2)((KeyInfoX509Data)clause).Certificates[0];
-				}
-			}
+			SignedXml signedXml = Load(signaturePart, document);
+			X509Certificate2 certificate = GetSigner(signedXml);
 			if (certificate == null)
 			{
 				return VerifyResult.CertificateRequired;
@@ -183,6 +184,31 @@ namespace System.IO.Packaging
 				}
 			}
 			return VerifyResult.Success;
+		}
+
+		private static SignedXml Load(PackagePart signaturePart, XmlDocument document)
+		{
+			document.PreserveWhitespace = true;
+			using (Stream stream = signaturePart.GetStream(FileMode.Open, FileAccess.Read))
+			{
+				document.Load(stream);
+			}
+			SignedXml signedXml = new SignedXml(document);
+			signedXml.LoadXml(document.DocumentElement);
+			return signedXml;
+		}
+
+		private static X509Certificate2 GetSigner(SignedXml signedXml)
+		{
+			X509Certificate2 certificate = null;
+			foreach (KeyInfoClause clause in signedXml.KeyInfo)
+			{
+				if ((clause is KeyInfoX509Data) && (((KeyInfoX509Data)clause).Certificates.Count > 0))
+				{
+					certificate = (X509Certificate2)((KeyInfoX509Data)clause).Certificates[0];
+				}
+			}
+			return certificate;
 		}
 
 		private void AddManifestReference(XmlElement manifest, Uri uri, List<String> relationshipIds)
@@ -287,5 +313,15 @@ namespace System.IO.Packaging
 		}
 
 		#endregion
+	}
+
+	internal class PackageDigitalSignature
+	{
+		internal PackageDigitalSignature(X509Certificate signer)
+		{
+			Signer = signer;
+		}
+
+		public X509Certificate Signer { get; private set; }
 	}
 }

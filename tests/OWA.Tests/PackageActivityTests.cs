@@ -128,8 +128,21 @@ namespace OWA.Tests
         public void SignPackage_SignatureHoldsTheOfficeObjectAndVerifiesOnceSaved()
         {
             string path = TestWorkflow.CreateDocument();
-            TestWorkflow.Run(path, new CorePropertiesActivity { Title = "Signed" }, Sign());
-            TestWorkflow.Run(path, new ValidateSignaturesActivity());
+            SignPackageActivity sign = Sign();
+            TestWorkflow.Run(path, new CorePropertiesActivity { Title = "Signed" }, sign);
+            X509Certificate2 signer = new X509Certificate2(sign.Certificate.RawData);
+            X509Store trusted = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            trusted.Open(OpenFlags.ReadWrite);
+            trusted.Add(signer);
+            try
+            {
+                TestWorkflow.Run(path, new ValidateSignaturesActivity());
+            }
+            finally
+            {
+                trusted.Remove(signer);
+                trusted.Close();
+            }
             using (Package package = Open(path))
             {
                 string signature = TestWorkflow.ReadPart(package, package.GetParts().Single(part => part.Uri.OriginalString.EndsWith(".psdsxs")).Uri.OriginalString);
@@ -138,12 +151,13 @@ namespace OWA.Tests
         }
 
         [Fact]
-        public void ValidateSignatures_RefusesUnsignedAndChangedPackages()
+        public void ValidateSignatures_RefusesUnsignedUntrustedAndChangedPackages()
         {
             string path = TestWorkflow.CreateDocument();
             Assert.Contains("NotSigned", Assert.Throws<SignatureVerificationException>(() => TestWorkflow.Run(path, new ValidateSignaturesActivity())).Message);
 
             TestWorkflow.Run(path, Sign());
+            Assert.Contains("InvalidCertificate", Assert.Throws<SignatureVerificationException>(() => TestWorkflow.Run(path, new ValidateSignaturesActivity())).Message);
             using (Package package = Package.Open(path))
             {
                 TestWorkflow.WritePart(package, "/word/document.xml", null, "<changed/>");

@@ -1,4 +1,5 @@
 using System.IO.Packaging;
+using System.Security.Cryptography.X509Certificates;
 using System.Workflow.ComponentModel;
 
 namespace OWA.Activities
@@ -17,6 +18,11 @@ namespace OWA.Activities
             VerifyResult result = signatureManager.VerifySignatures(false);
             if (result != VerifyResult.Success) {
                 throw new SignatureVerificationException(result);
+            }
+            foreach (PackageDigitalSignature signature in signatureManager.Signatures) {
+                if (PackageDigitalSignatureManager.VerifyCertificate(signature.Signer) != X509ChainStatusFlags.NoError) {
+                    throw new SignatureVerificationException(VerifyResult.InvalidCertificate);
+                }
             }
 
             return ActivityExecutionStatus.Closed;
