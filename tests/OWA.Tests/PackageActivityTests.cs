@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.IO.Packaging;
 using System.Linq;
@@ -105,6 +106,10 @@ namespace OWA.Tests
                     Assert.DoesNotContain(removed, document);
                 }
             }
+
+            // the designer saves a value only where it differs from the declared default
+            PropertyDescriptor removeReviewingData = TypeDescriptor.GetProperties(typeof(InspectWMLPackageActivity))["RemoveReviewingData"];
+            Assert.True(removeReviewingData.ShouldSerializeValue(new InspectWMLPackageActivity { RemoveReviewingData = true }));
         }
 
         [Fact]

@@ -17,7 +17,7 @@ namespace OWA.Activities
         private bool _removeReviewingData = false;
         [Category("OWA")]
         [Description("Indicates whether to remove reviewing data from the package.")]
-        [DefaultValue(true)]
+        [DefaultValue(false)]
         public bool RemoveReviewingData
         {
             get { return _removeReviewingData; }
