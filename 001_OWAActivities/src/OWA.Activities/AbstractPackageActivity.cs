@@ -51,14 +51,14 @@ namespace OWA.Activities
         }
 
         protected Uri CreatePartUri(Package package, String uriString) {
-            String partName = Path.GetDirectoryName(uriString);
+            String partName = Path.GetDirectoryName(uriString).Replace('\\', '/');
             if (!partName.StartsWith("/")) {
                 partName = "/" + partName;
             }
             String baseName = Path.GetFileNameWithoutExtension(uriString);
             string extension = Path.GetExtension(uriString);
             for (int i = 0; i < 1000; i++) {
-                String fileName = Path.Combine(partName, baseName + ((i > 0) ? "" + i : "") + extension);
+                String fileName = Path.Combine(partName, baseName + ((i > 0) ? "" + i : "") + extension).Replace('\\', '/');
                 Uri uri = new Uri(fileName, UriKind.Relative);
                 if (!package.PartExists(uri)) {
                     return uri;
