@@ -17,8 +17,6 @@ namespace OWA.Activities
 		#region Constants
 
 		private static readonly string RT_OfficeDocument = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument";
-		private static readonly string XMLNS_Office = "urn:schemas-microsoft-com:office:office";
-		private static readonly string XMLNS_Vml = "urn:schemas-microsoft-com:vml";
 
 		#endregion
 		#region Fields
@@ -113,7 +111,6 @@ namespace OWA.Activities
 		{
 			List<Uri> partsToSign = new List<Uri>();
 			List<PackageRelationshipSelector> relationshipsToSign = new List<PackageRelationshipSelector>();
-			List<Uri> relationshipPartsToSign = new List<Uri>();
 
 			partsToSign.Add(new Uri("/docProps/core.xml", UriKind.Relative));
 
