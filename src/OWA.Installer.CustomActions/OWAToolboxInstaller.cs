@@ -37,14 +37,6 @@ namespace OWA.Installer.CustomActions
             {
                 // Don't fail installation
             }
-            finally
-            {
-                if (owaTab != null) owaTab = null;
-                if (tabs != null) tabs = null;
-                if (toolbox != null) toolbox = null;
-                if (toolboxWindow != null) toolboxWindow = null;
-                if (dte != null) dte = null;
-            }
         }
 
         private string GetOWAAssemblyPath()
